@@ -8,7 +8,7 @@ namespace VBCallReader
 	internal sealed class Module1
 	{
 		//'Initial Port
-		[DllImport("MasterRD.dll", EntryPoint="rf_init_com", ExactSpelling=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi, SetLastError=true)] public static extern short rf_init_com(short port, short baud);
+		[DllImport("MasterRD.dll", EntryPoint="rf_init_com", ExactSpelling=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi, SetLastError=true)] public static extern short rf_init_com(short port, int baud);
 		//'Close Port
 		[DllImport("MasterRD.dll", EntryPoint="rf_ClosePort", ExactSpelling=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi, SetLastError=true)] public static extern short rf_ClosePort();
 		//'Request Card
@@ -41,9 +41,7 @@ namespace VBCallReader
 			int baud;
 			port = System.Convert.ToInt16(ports);
 			baud = System.Convert.ToInt32(bauds);
-			// The checked cast throws OverflowException for baud rates above 32767, such as
-			// 115200.
-			short a = rf_init_com(port, checked((short) (baud)));
+			short a = rf_init_com(port, baud);
 			if(!(a == Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble("0")))
 			{
 				return false;
@@ -84,10 +82,10 @@ namespace VBCallReader
 			// holds four blocks. Here 1 * 4 + 1 = 5.
 			gstart = (short) (((gsec * 4) + gnext));
 			temp = Microsoft.VisualBasic.Strings.Trim(rftext);
-			// Only exactly 32 characters after trimming go on to the write.
-			if(!(Microsoft.VisualBasic.Strings.Len(temp) == 32))
+			// Only exactly 32 hex digits after trimming go on to the write.
+			if(!(Microsoft.VisualBasic.Strings.Len(temp) == 32) || !System.Text.RegularExpressions.Regex.IsMatch(temp, "^[0-9A-Fa-f]*$"))
 			{
-				return Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean("Wrong Data Length");
+				return false;
 			}
 			else
 			{

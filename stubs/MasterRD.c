@@ -10,7 +10,7 @@
 static unsigned char card[1024];
 static int port_open, present, selected, authenticated = -1;
 
-short rf_init_com(short port, short baud)
+short rf_init_com(short port, int baud)
 {
 	port_open = port >= 1 && baud > 0;
 	return !port_open;

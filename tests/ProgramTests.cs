@@ -35,11 +35,13 @@ namespace VBCallReader.Tests
 			return card;
 		}
 		
-		[Fact]
-		public void WritesTheDataToBlock5OfTheCard()
+		[Theory]
+		[InlineData("9600")]
+		[InlineData("115200")]
+		public void WritesTheDataToBlock5OfTheCard(string baud)
 		{
 			string card = CardFile(Blank);
-			Assert.Equal("True,True", Run(card, "1", "9600", Data).Trim());
+			Assert.Equal("True,True", Run(card, "1", baud, Data).Trim());
 			byte[] expected = (byte[]) Blank.Clone();
 			Convert.FromHexString(Data).CopyTo(expected, 5 * 16);
 			Assert.Equal(expected, File.ReadAllBytes(card));
@@ -49,8 +51,7 @@ namespace VBCallReader.Tests
 		[InlineData("blank", "False,False", "0", "9600", Data)]
 		[InlineData("none", "True,False", "1", "9600", Data)]
 		[InlineData("other key", "True,False", "1", "9600", Data)]
-		[InlineData("blank", "System.InvalidCastException: Conversion from string \"Wrong Data Length\"", "1", "9600", "")]
-		[InlineData("blank", "System.OverflowException", "1", "115200", Data)]
+		[InlineData("blank", "True,False", "1", "9600", "")]
 		[InlineData("blank", "System.IndexOutOfRangeException", "1", "9600")]
 		public void FailuresLeaveTheCardAsItWas(string inField, string expected, params string[] args)
 		{
