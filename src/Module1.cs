@@ -83,7 +83,7 @@ namespace VBCallReader
 			gstart = (short) (((gsec * 4) + gnext));
 			temp = Microsoft.VisualBasic.Strings.Trim(rftext);
 			// Only exactly 32 hex digits after trimming go on to the write.
-			if(!(Microsoft.VisualBasic.Strings.Len(temp) == 32) || !System.Text.RegularExpressions.Regex.IsMatch(temp, "^[0-9A-Fa-f]*$"))
+			if(!(Microsoft.VisualBasic.Strings.Len(temp) == 32) || !System.Text.RegularExpressions.Regex.IsMatch(temp, "^[0-9A-Fa-f]*\\z"))
 			{
 				return false;
 			}
