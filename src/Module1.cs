@@ -145,18 +145,14 @@ namespace VBCallReader
 		public static string readTag()
 		{
 			short a;
-			short TagType = 0;
+			ushort TagType = 0;
 			byte[] snr = new byte[201];
 			short icdev = 0;
 			// 0x52 requests all cards in the field, including halted ones.
 			int model = 0x52;
 			byte len = 0;
 			string temp;
-			ushort ptr = checked((ushort) (TagType));
-			short b = rf_request(icdev, (byte) model, ref ptr);
-			TagType = checked((short) (ptr));
-			
-			a = b;
+			a = rf_request(icdev, (byte) model, ref TagType);
 			
 			a = rf_anticoll(0, 4, ref snr[0], ref len);
 			temp = "";
