@@ -156,8 +156,7 @@ namespace VBCallReader
 			
 			a = rf_anticoll(0, 4, ref snr[0], ref len);
 			temp = "";
-			short boundA6 = (short) (len - 1);
-			for(a = 0; a <= boundA6; a++)
+			for(a = 0; a <= len - 1; a++)
 			{
 				// Left-pads each byte to two hex digits, so 0x0A becomes "0A" rather than "A".
 				temp = (string) (Microsoft.VisualBasic.CompilerServices.Operators.ConcatenateObject(Microsoft.VisualBasic.CompilerServices.Operators.ConcatenateObject((object) temp, Microsoft.VisualBasic.Interaction.IIf(((short) Microsoft.VisualBasic.Conversion.Hex(snr[a]).Length) < 2, "0", "")), Microsoft.VisualBasic.Conversion.Hex(snr[a])));
