@@ -112,7 +112,7 @@ namespace VBCallReader
 				}
 			}
 		}
-		public static void Authentication(object sactor, object block)
+		public static void Authentication(object sector, object block)
 		{
 			
 			short a;
@@ -129,7 +129,7 @@ namespace VBCallReader
 				a = (short) (a + 1);
 			} while (a <= 5);
 			
-			gstart = checked((short) ((Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(sactor) * 4 + Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(block))));
+			gstart = checked((short) ((Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(sector) * 4 + Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(block))));
 			
 			// 0x60 asks the card to authenticate with key A.
 			byte model = 0x60;
